@@ -16,7 +16,8 @@ using Xunit;
 namespace TallyConnector.Tests
 {
     // Each test runs a MainForm as Program does, with a message loop on an STA thread, against the stand-ins on
-    // free ports. Mono's Windows Forms posts async continuations to the first UI thread, so all tests share one.
+    // free ports. Mono's Windows Forms posts async continuations to the first UI thread, so all tests share one;
+    // each test's forms are disposed after it, and an error they leave is printed instead of stopping the loop.
     public class MainFormTests : IDisposable
     {
         static readonly string SettingsDat = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.dat");
@@ -28,7 +29,11 @@ namespace TallyConnector.Tests
 
         static MainFormTests()
         {
-            var ui = new Thread(() => { foreach (var run in Runs.GetConsumingEnumerable()) run(); }) { IsBackground = true };
+            var ui = new Thread(() =>
+            {
+                Application.ThreadException += (s, e) => Console.WriteLine(e.Exception);
+                foreach (var run in Runs.GetConsumingEnumerable()) run();
+            }) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
         }
@@ -41,7 +46,7 @@ namespace TallyConnector.Tests
 
         public void Dispose()
         {
-            if (!ended.IsSet) form.BeginInvoke(new Action(Application.ExitThread));
+            if (!ended.IsSet && form != null) form.BeginInvoke(new Action(Application.ExitThread));
             Assert.True(ended.Wait(10000));
         }
 
@@ -81,6 +86,7 @@ namespace TallyConnector.Tests
                 form = new MainForm();
                 form.Shown += (s, e) => shown.Set();
                 Application.Run(form);
+                foreach (var open in Application.OpenForms.Cast<Form>().ToList()) open.Dispose();
                 ended.Set();
             });
             Assert.True(shown.Wait(20000));
@@ -124,12 +130,14 @@ namespace TallyConnector.Tests
         static Button Find(Control parent, string text) =>
             parent.Controls.OfType<Button>().FirstOrDefault(b => b.Text == text) ?? parent.Controls.Cast<Control>().Select(c => Find(c, text)).FirstOrDefault(b => b != null);
 
-        // Waits for the message box, answers it and gives its caption.
+        // Waits for the message box, answers it, waits for it to close and gives its caption.
         string CloseDialog(DialogResult answer = DialogResult.OK)
         {
             Form dialog = null;
-            WaitFor(() => (dialog = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.Visible))) != null);
-            return Ui(() => { dialog.DialogResult = answer; return dialog.Text; });
+            WaitFor(() => (dialog = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => !(f is MainForm) && f.Visible))) != null);
+            string caption = Ui(() => { dialog.DialogResult = answer; return dialog.Text; });
+            WaitFor(() => Ui(() => !dialog.Visible));
+            return caption;
         }
 
         [Fact]
@@ -140,7 +148,7 @@ namespace TallyConnector.Tests
             Assert.True(File.Exists(SettingsDat));
             Assert.DoesNotContain("BackendUrl", Encoding.UTF8.GetString(File.ReadAllBytes(SettingsDat)));
         }
-    
+
         [Fact]
         public void J2_BackendPresetsFillTheUrl()
         {
@@ -290,10 +298,15 @@ namespace TallyConnector.Tests
         [Fact]
         public void J11_ConsoleCopiesAndClears()
         {
-            OpenForm();
+            Start();
             Click("Copy Logs");
             Assert.Equal("Copied", CloseDialog());
-            Assert.Contains("DorvoTec Tally Connector initialized.", Ui(() => Clipboard.GetText()));
+            string copied = null;
+            var reader = new Thread(() => copied = Clipboard.GetText());
+            reader.SetApartmentState(ApartmentState.STA);
+            reader.Start();
+            reader.Join(10000);
+            Assert.Equal(Log, copied);
             Click("Clear Console");
             WaitFor(() => Log == "");
         }
