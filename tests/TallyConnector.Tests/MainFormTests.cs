@@ -183,7 +183,7 @@ namespace TallyConnector.Tests
             Ui(() => Field<TextBox>("txtPairingCode").Text = "123");
             Click("Pair Device");
             Assert.Equal("Invalid PIN", CloseDialog());
-            Assert.DoesNotContain("Attempting to pair", Log);
+            Assert.Empty(backend.Calls);
 
             Ui(() => Field<TextBox>("txtPairingCode").Text = backend.Pin == "000000" ? "111111" : "000000");
             Click("Pair Device");
