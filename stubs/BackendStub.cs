@@ -35,8 +35,9 @@ namespace Stubs
         public void Start() => Program.Listen(Url + "/", (request, body) =>
         {
             var reply = Answer(request.Url.AbsolutePath.Split('/').Last(), request.Headers["Authorization"], body);
-            Calls.Add($"{request.HttpMethod} {request.Url.AbsolutePath} {body} -> {reply.Item1} {reply.Item2}");
-            Console.WriteLine(Calls.Last());
+            string line = $"{request.HttpMethod} {request.Url.AbsolutePath} {body} -> {reply.Item1} {reply.Item2}";
+            Calls.Add(line);
+            Console.WriteLine(line);
             return reply;
         });
 

@@ -82,16 +82,18 @@ namespace Stubs
                     var entries = voucher.Descendants().Where(e => e.Name.LocalName.EndsWith("LEDGERENTRIES.LIST")).ToList();
                     string missing = entries.Select(e => (string)e.Element("LEDGERNAME") ?? "").FirstOrDefault(name => !company.Ledgers.ContainsKey(name));
                     decimal total = entries.Sum(e => decimal.Parse((string)e.Element("AMOUNT") ?? "0", CultureInfo.InvariantCulture));
-                    if (missing != null) lineErrors.Add($"Ledger '{missing}' does not exist!");
-                    else if (total != 0) lineErrors.Add($"Voucher totals do not match! Difference: {total}");
-                    else
+                    string error = missing != null ? $"Ledger '{missing}' does not exist!"
+                        : total != 0 ? $"Voucher totals do not match! Difference: {total}"
+                        : null;
+                    if (error != null)
                     {
-                        created++;
-                        vchId = ++lastVchId;
-                        company.Vouchers.Add(voucher);
+                        errors++;
+                        lineErrors.Add(error);
                         continue;
                     }
-                    errors++;
+                    created++;
+                    vchId = ++lastVchId;
+                    company.Vouchers.Add(voucher);
                 }
             }
             return Response(created, altered, vchId, errors, 0, lineErrors);
