@@ -9,7 +9,7 @@ using System.Threading;
 
 namespace Stubs
 {
-    static class Program
+    public static class Program
     {
         static void Main(string[] args)
         {
@@ -37,7 +37,7 @@ namespace Stubs
         }
 
         // Answers each request on the prefix with answer(request, body) -> (status, text), one at a time.
-        internal static void Listen(string prefix, Func<HttpListenerRequest, string, (int, string)> answer)
+        public static void Listen(string prefix, Func<HttpListenerRequest, string, (int, string)> answer)
         {
             var listener = new HttpListener();
             listener.Prefixes.Add(prefix);

@@ -19,6 +19,7 @@ namespace TallyConnector
     {
         private Settings settings = new Settings();
         private bool isPaired = false;
+        private readonly HashSet<int> unreportedJobIds = new HashSet<int>(); // in Tally, result not yet taken by DorvoTec
         private HttpClient httpClient;
         private string settingsPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.dat");
 
@@ -430,7 +431,7 @@ namespace TallyConnector
                 btnTestTally.Text = "Testing...";
                 try
                 {
-                    var active = await GetActiveCompaniesFromTally();
+                    var active = await GetActiveCompaniesFromTally(true);
                     if (active.Count > 0)
                     {
                         LogMessage($"✅ Tally Prime is ONLINE! Active Company: {string.Join(", ", active)}");
@@ -480,12 +481,16 @@ namespace TallyConnector
                 LogMessage("Triggering manual master ledger sync...");
                 try
                 {
-                    var active = await GetActiveCompaniesFromTally();
+                    var active = await GetActiveCompaniesFromTally(true);
                     foreach (var c in active)
                     {
                         await SyncLedgersToBackend(c);
                     }
                     LogMessage("✅ Manual master ledger sync completed.");
+                }
+                catch (Exception ex)
+                {
+                    LogMessage($"❌ Manual master ledger sync failed: {ex.Message}");
                 }
                 finally
                 {
@@ -831,7 +836,8 @@ namespace TallyConnector
             }
         }
 
-        private async Task<List<string>> GetActiveCompaniesFromTally()
+        // throwOnError: let the caller see that Tally could not be reached, instead of an empty list.
+        private async Task<List<string>> GetActiveCompaniesFromTally(bool throwOnError = false)
         {
             var companies = new List<string>();
             try
@@ -886,7 +892,7 @@ namespace TallyConnector
                     }
                 }
             }
-            catch { }
+            catch when (!throwOnError) { }
             return companies;
         }
 
@@ -939,7 +945,8 @@ namespace TallyConnector
                     string jobStatus = "failed";
                     string jobErrorMessage = "";
 
-                    try
+                    if (unreportedJobIds.Contains(jobId)) jobStatus = "completed";
+                    else try
                     {
                         var tallyResponse = await httpClient.PostAsync(settings.TallyUrl, xmlContent);
                         string resultStr = await tallyResponse.Content.ReadAsStringAsync();
@@ -1011,7 +1018,10 @@ namespace TallyConnector
                     };
 
                     var statusContent = new StringContent(JsonConvert.SerializeObject(statusUpdatePayload), Encoding.UTF8, "application/json");
-                    await httpClient.PostAsync($"{settings.BackendUrl}/voucher-status", statusContent);
+                    if (jobStatus == "completed") unreportedJobIds.Add(jobId);
+                    var statusResponse = await httpClient.PostAsync($"{settings.BackendUrl}/voucher-status", statusContent);
+                    if (statusResponse.IsSuccessStatusCode) unreportedJobIds.Remove(jobId);
+                    else LogMessage($"❌ Job #{jobId}: DorvoTec did not take the result (HTTP {(int)statusResponse.StatusCode}); it is reported again on the next poll.");
                 }
             }
         }
@@ -1166,7 +1176,7 @@ namespace TallyConnector
                             if (!string.IsNullOrEmpty(vRef)) foundVouchers.Add(vRef);
                         }
                     }
-                    catch { }
+                    catch { return; }
 
                     httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", settings.DeviceToken);
                     var recPayload = new { active_vouchers = foundVouchers.ToList() };

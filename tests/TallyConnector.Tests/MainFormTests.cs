@@ -114,6 +114,21 @@ namespace TallyConnector.Tests
             Assert.Equal("DorvoTec Connected", CloseDialog());
         }
 
+        // Runs one polling tick to its end.
+        void Poll()
+        {
+            Tick("PollingTimer_Tick");
+            WaitFor(() => Ui(() => Field<System.Windows.Forms.Timer>("pollingTimer").Enabled));
+        }
+
+        // Points the form at a Tally on a free port that answers with answer(body), or at nothing.
+        void TallyAt(Func<string, string> answer)
+        {
+            int port = FreePort();
+            if (answer != null) Stubs.Program.Listen($"http://localhost:{port}/", (request, body) => (200, answer(body)));
+            Ui(() => Field<Settings>("settings").TallyUrl = "http://localhost:" + port);
+        }
+
         static void WaitFor(Func<bool> condition)
         {
             for (int i = 0; i < 200 && !condition(); i++) Thread.Sleep(50);
@@ -223,6 +238,10 @@ namespace TallyConnector.Tests
             Click("⚡ Test Tally Connection");
             Assert.Equal("No Open Company", CloseDialog());
             Assert.Contains("no open company", Log);
+
+            TallyAt(null);
+            Click("⚡ Test Tally Connection");
+            Assert.Equal("Connection Error", CloseDialog());
         }
 
         [Fact]
@@ -238,6 +257,12 @@ namespace TallyConnector.Tests
             Click("🔄 Sync Masters Now");
             WaitFor(() => backend.Ledgers.ContainsKey("Demo Traders"));
             Assert.Equal(new[] { "Cash", "Profit & Loss A/c", "Demo Customer" }, backend.Ledgers["Demo Traders"].Select(l => (string)l["name"]));
+
+            Click("Clear Console");
+            TallyAt(null);
+            Click("🔄 Sync Masters Now");
+            WaitFor(() => Log.Contains("❌ Manual master ledger sync failed"));
+            Assert.DoesNotContain("sync completed", Log);
         }
 
         [Fact]
@@ -268,6 +293,36 @@ namespace TallyConnector.Tests
             }
             WaitFor(() => backend.Reconciles.Count > 0);
             Assert.Equal(new[] { "RCT-1001", "DT-JOB-1" }, backend.Reconciles.Single()["active_vouchers"].Select(v => (string)v));
+        }
+
+        [Fact]
+        public void J8_AJobDorvoTecDidNotTakeIsReportedAgainNotPushedAgain()
+        {
+            Start(companies: new[] { "Demo Traders" }, jobs: new[] { ExampleVoucher });
+            Pair();
+            string token = backend.Tokens.Single();
+            // Tally takes the voucher while DorvoTec stops knowing this device, until the token is let in again.
+            TallyAt(body =>
+            {
+                if (body.Contains("<VOUCHER")) backend.Tokens.Clear();
+                return new System.Net.Http.HttpClient().PostAsync(TallyUrl, new System.Net.Http.StringContent(body)).Result.Content.ReadAsStringAsync().Result;
+            });
+            Poll();
+            Assert.Contains("DorvoTec did not take the result", Log);
+            backend.Tokens.Add(token);
+            Poll();
+            Assert.Single(tally.Companies["Demo Traders"].Vouchers);
+            Assert.Equal("completed", (string)backend.Statuses.Single()["status"]);
+        }
+
+        [Fact]
+        public void J8_AnUnreadableVoucherExportIsNotReconciled()
+        {
+            Start();
+            Pair();
+            TallyAt(body => "<ENVELOPE><VOUCHER>");
+            do Poll(); while (Field<int>("reconcileCounter") % 3 != 0);
+            Assert.Empty(backend.Reconciles);
         }
 
         [Fact]
