@@ -273,9 +273,7 @@ namespace TallyConnector.Tests
             Pair();
             Assert.Single(backend.Calls);
 
-            int counter = Field<int>("reconcileCounter");
-            Tick("PollingTimer_Tick");
-            WaitFor(() => Field<int>("reconcileCounter") > counter);
+            Poll();
             var heartbeat = backend.Heartbeats.Single();
             Assert.Equal("running", (string)heartbeat["tally_status"]);
             Assert.Equal(new[] { "Demo Traders" }, heartbeat["active_companies"].Select(c => (string)c));
@@ -286,11 +284,7 @@ namespace TallyConnector.Tests
             Assert.Equal("failed", (string)backend.Statuses[1]["status"]);
             Assert.Equal("Ledger 'Ghost Ledger' does not exist!", (string)backend.Statuses[1]["errors"][0]);
 
-            while ((counter = Field<int>("reconcileCounter")) % 3 != 0)
-            {
-                Tick("PollingTimer_Tick");
-                WaitFor(() => Field<int>("reconcileCounter") > counter);
-            }
+            while (Field<int>("reconcileCounter") % 3 != 0) Poll();
             WaitFor(() => backend.Reconciles.Count > 0);
             Assert.Equal(new[] { "RCT-1001", "DT-JOB-1" }, backend.Reconciles.Single()["active_vouchers"].Select(v => (string)v));
         }
