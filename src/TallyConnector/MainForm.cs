@@ -1085,7 +1085,7 @@ namespace TallyConnector
                 if (response.IsSuccessStatusCode)
                 {
                     string xmlResp = await response.Content.ReadAsStringAsync();
-                    var legderList = new List<object>();
+                    var ledgerList = new List<object>();
 
                     try
                     {
@@ -1099,24 +1099,24 @@ namespace TallyConnector
 
                             if (!string.IsNullOrEmpty(name))
                             {
-                                legderList.Add(new { name = name, parent = parent, guid = guid });
+                                ledgerList.Add(new { name = name, parent = parent, guid = guid });
                             }
                         }
                     }
                     catch { }
 
-                    if (legderList.Count > 0)
+                    if (ledgerList.Count > 0)
                     {
                         httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", settings.DeviceToken);
                         var syncPayload = new
                         {
                             company_name = companyName,
-                            ledgers = legderList
+                            ledgers = ledgerList
                         };
 
                         var syncContent = new StringContent(JsonConvert.SerializeObject(syncPayload), Encoding.UTF8, "application/json");
                         await httpClient.PostAsync($"{settings.BackendUrl}/sync-ledgers", syncContent);
-                        LogMessage($"🔄 Synced {legderList.Count} master ledgers for company '{companyName}'.");
+                        LogMessage($"🔄 Synced {ledgerList.Count} master ledgers for company '{companyName}'.");
                     }
                 }
             }
