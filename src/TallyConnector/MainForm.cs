@@ -134,7 +134,7 @@ namespace TallyConnector
                     e.Graphics.FillEllipse(brushAmber, 4, 4, 36, 36);
                 }
                 using (var fontLetter = new Font("Segoe UI", 16, FontStyle.Bold))
-                using (var brushDark = new SolidBrush(Color.FromArgb(15, 23, 42)))
+                using (var brushDark = new SolidBrush(BrandDark))
                 {
                     var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
                     e.Graphics.DrawString("A", fontLetter, brushDark, new RectangleF(0, 0, 44, 44), sf);
