@@ -156,7 +156,7 @@ namespace TallyConnector.Tests
         }
 
         [Fact]
-        public void J1_StartShowsSavedUrlsAndWritesEncryptedSettings()
+        public void StartShowsSavedUrlsAndWritesEncryptedSettings()
         {
             OpenForm();
             WaitFor(() => Log.Contains("DorvoTec Backend: https://dorvotec.example/api/v1/connector") && Log.Contains("Tally Prime Server: http://localhost:9000"));
@@ -165,7 +165,7 @@ namespace TallyConnector.Tests
         }
 
         [Fact]
-        public void J2_BackendPresetsFillTheUrl()
+        public void BackendPresetsFillTheUrl()
         {
             OpenForm();
             Click("Local (8000)");
@@ -175,7 +175,7 @@ namespace TallyConnector.Tests
         }
 
         [Fact]
-        public void J3_SaveUrlsTrimsAndKeepsThem()
+        public void SaveUrlsTrimsAndKeepsThem()
         {
             OpenForm();
             Ui(() =>
@@ -192,7 +192,7 @@ namespace TallyConnector.Tests
         }
 
         [Fact]
-        public void J4_PairDeviceWithThePinOnly()
+        public void PairDeviceWithThePinOnly()
         {
             Start();
             Ui(() => Field<TextBox>("txtPairingCode").Text = "123");
@@ -212,7 +212,7 @@ namespace TallyConnector.Tests
         }
 
         [Fact]
-        public void J5_UnpairClearsTheToken()
+        public void UnpairClearsTheToken()
         {
             Start();
             Pair();
@@ -223,7 +223,7 @@ namespace TallyConnector.Tests
         }
 
         [Fact]
-        public void J6_TestTallyConnectionNamesTheOpenCompanies()
+        public void TestTallyConnectionNamesTheOpenCompanies()
         {
             Start(companies: new[] { "Demo Traders", "Second Co" });
             Click("⚡ Test Tally Connection");
@@ -245,7 +245,7 @@ namespace TallyConnector.Tests
         }
 
         [Fact]
-        public void J7_SyncMastersSendsTheLedgersOnlyWhenPaired()
+        public void SyncMastersSendsTheLedgersOnlyWhenPaired()
         {
             Start(companies: new[] { "Demo Traders" });
             Click("🔄 Sync Masters Now");
@@ -266,7 +266,7 @@ namespace TallyConnector.Tests
         }
 
         [Fact]
-        public void J8_PollingPushesJobsReportsThemAndReconciles()
+        public void PollingPushesJobsReportsThemAndReconciles()
         {
             Start(companies: new[] { "Demo Traders" }, jobs: new[] { ExampleVoucher, GhostVoucher });
             Tick("PollingTimer_Tick");
@@ -290,7 +290,7 @@ namespace TallyConnector.Tests
         }
 
         [Fact]
-        public void J8_AJobDorvoTecDidNotTakeIsReportedAgainNotPushedAgain()
+        public void AJobDorvoTecDidNotTakeIsReportedAgainNotPushedAgain()
         {
             Start(companies: new[] { "Demo Traders" }, jobs: new[] { ExampleVoucher });
             Pair();
@@ -310,7 +310,7 @@ namespace TallyConnector.Tests
         }
 
         [Fact]
-        public void J8_AnUnreadableVoucherExportIsNotReconciled()
+        public void AnUnreadableVoucherExportIsNotReconciled()
         {
             Start();
             Pair();
@@ -320,7 +320,7 @@ namespace TallyConnector.Tests
         }
 
         [Fact]
-        public void J9_LedgerSyncTickSendsTheLedgers()
+        public void LedgerSyncTickSendsTheLedgers()
         {
             Start(companies: new[] { "Demo Traders" });
             Pair();
@@ -329,7 +329,7 @@ namespace TallyConnector.Tests
         }
 
         [Fact]
-        public void J10_TrayHidesShowsAndExits()
+        public void TrayHidesShowsAndExits()
         {
             OpenForm();
             Click("Minimize to Tray");
@@ -345,7 +345,7 @@ namespace TallyConnector.Tests
         }
 
         [Fact]
-        public void J11_ConsoleCopiesAndClears()
+        public void ConsoleCopiesAndClears()
         {
             Start();
             Click("Copy Logs");
@@ -361,7 +361,7 @@ namespace TallyConnector.Tests
         }
 
         [Fact]
-        public void J12_LegacySettingsJsonIsMigrated()
+        public void LegacySettingsJsonIsMigrated()
         {
             Start(token: "legacy-token");
             Assert.False(File.Exists("settings.json"));
